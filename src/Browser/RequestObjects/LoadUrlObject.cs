@@ -1,0 +1,7 @@
+namespace Browser.RequestObjects
+{
+    class LoadUrlObject
+    {
+        public string Url { get; set; }
+    }
+}
