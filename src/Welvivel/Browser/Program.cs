@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using CefSharp;
 using CefSharp.DevTools;
 using CefSharp.WinForms;
-using CefSharp.WinForms.Host;
 using Welvivel.Browser.Classes;
 using Welvivel.Browser.UI;
 using Microsoft.Extensions.Configuration;

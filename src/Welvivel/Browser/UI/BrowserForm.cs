@@ -19,7 +19,6 @@ using CefSharp.DevTools;
 using CefSharp.Handler;
 using CefSharp.JavascriptBinding;
 using CefSharp.WinForms;
-using CefSharp.WinForms.Host;
 using Welvivel.Browser.Classes;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
@@ -309,7 +308,7 @@ namespace Welvivel.Browser.UI
                 Console.WriteLine("Starting new server");
                 using (NamedPipeServerStream pipeServer =
                     new NamedPipeServerStream(appBridgeName, PipeDirection.In, maxNumberOfServerInstances,
-                        PipeTransmissionMode.Message, PipeOptions.Asynchronous))
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                 {
 
                     Console.WriteLine("NamedPipeServerStream object created. "+appBridgeName);
