@@ -296,8 +296,10 @@ namespace Welvivel.Browser.UI
                 SendMessage(message);
                 e.Cancel = true;
             }
-
-            cts.Cancel();
+            else
+            {
+                cts.Cancel();
+            }
         }
 
         private async void BrowserForm_Load(object sender, EventArgs e)
@@ -333,6 +335,12 @@ namespace Welvivel.Browser.UI
                                     var request = JsonConvert.DeserializeObject<CadRequest>(messageFromCad);
 
                                     ExecuteCadMessage(request);
+                                }
+                                else
+                                {
+                                    // The CAD closed its end: wait for the next client.
+                                    pipeServer.Disconnect();
+                                    break;
                                 }
                             }
                             catch (IOException exIO)
