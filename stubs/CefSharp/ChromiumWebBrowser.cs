@@ -69,7 +69,7 @@ namespace CefSharp.WinForms {
         }
 
         public void ExecuteScriptAsync(string script) {
-            Show(script);
+            AddToView(script);
         }
 
         public void SetMainFrameDocumentContentAsync(string html) {
@@ -88,7 +88,7 @@ namespace CefSharp.WinForms {
         /// <summary>
         /// Adds the line to the view under the document and prints it.
         /// </summary>
-        internal void Show(string line) {
+        internal void AddToView(string line) {
             Console.WriteLine(line);
             OnUiThread(() => view.AppendText(Environment.NewLine + line));
         }
@@ -222,7 +222,7 @@ namespace CefSharp.WinForms {
             }
 
             public Task ExecuteAsync(params object[] parms) {
-                browser.Show($"{name}({string.Join(", ", parms)})");
+                browser.AddToView($"{name}({string.Join(", ", parms)})");
                 return Task.CompletedTask;
             }
         }
