@@ -15,7 +15,7 @@ using System.Windows.Forms;
 using CefSharp.DevTools;
 
 namespace CefSharp.WinForms {
-    public class ChromiumWebBrowser : Control, IWebBrowser, IBrowser {
+    public class ChromiumWebBrowser : Panel, IWebBrowser, IBrowser {
         private readonly TextBox view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
         private readonly TextBox console = new TextBox { Dock = DockStyle.Bottom };
         private string address;
@@ -107,15 +107,17 @@ namespace CefSharp.WinForms {
                 using (var response = WebRequest.Create(url).GetResponse())
                 using (var body = new MemoryStream()) {
                     response.GetResponseStream().CopyTo(body);
-                    var disposition = response.Headers["Content-Disposition"];
-                    if (disposition != null && new ContentDisposition(disposition).DispositionType == DispositionTypeNames.Attachment) {
-                        OnUiThread(() => Download(url, new ContentDisposition(disposition).FileName, body.ToArray()));
+                    var bytes = body.ToArray();
+                    var header = response.Headers["Content-Disposition"];
+                    var disposition = header == null ? null : new ContentDisposition(header);
+                    if (disposition?.DispositionType == DispositionTypeNames.Attachment) {
+                        OnUiThread(() => Download(url, disposition.FileName, bytes));
                         return;
                     }
                     OnUiThread(() => {
                         address = url;
                         AddressChanged?.Invoke(this, new AddressChangedEventArgs { Address = url });
-                        view.Text = Encoding.UTF8.GetString(body.ToArray());
+                        view.Text = Encoding.UTF8.GetString(bytes);
                     });
                 }
             }
