@@ -75,9 +75,10 @@ namespace Cad {
                 Process.Start(new ProcessStartInfo("mono", browserArgs) { UseShellExecute = false });
 
                 long browserHandle = 0;
-                new Thread(() => {
-                    while (true) {
-                        var message = window.Receive(1000);
+                var ended = false;
+                var receiver = new Thread(() => {
+                    while (!ended) {
+                        var message = window.Receive(500);
                         if (message == null) {
                             continue;
                         }
@@ -87,7 +88,8 @@ namespace Cad {
                             browserHandle = long.Parse((string)json["param"]["handle"]);
                         }
                     }
-                }) { IsBackground = true }.Start();
+                });
+                receiver.Start();
 
                 using (var pipe = new NamedPipeClientStream(".", bridgeName, PipeDirection.Out)) {
                     pipe.Connect(30000);
@@ -105,6 +107,8 @@ namespace Cad {
                         }
                     }
                 }
+                ended = true;
+                receiver.Join();
             }
             return 0;
         }
