@@ -74,12 +74,17 @@ namespace Welvivel.Browser.Tests {
         /// and presses Enter.
         /// </summary>
         public void Type(string line) {
-            var window = Xdotool("search --sync --name ^BrowserForm$").Trim();
+            var window = Window();
             var height = int.Parse(Xdotool($"getwindowgeometry --shell {window}").Split('\n').First(l => l.StartsWith("HEIGHT=")).Substring(7));
             Xdotool($"mousemove --sync --window {window} 100 {height - 12} click 1");
             Xdotool($"type --delay 1 '{line}'");
             Xdotool("key Return");
         }
+
+        /// <summary>
+        /// The X id of the program's window.
+        /// </summary>
+        private static string Window() => Xdotool("search --sync --name ^BrowserForm$").Trim();
 
         private static string Xdotool(string arguments) {
             using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true })) {
@@ -93,7 +98,7 @@ namespace Welvivel.Browser.Tests {
         /// Asks the window to close as a window manager does for the user: WM_DELETE_WINDOW.
         /// </summary>
         public void UserClose() {
-            var window = new IntPtr(long.Parse(Xdotool("search --sync --name ^BrowserForm$").Trim()));
+            var window = new IntPtr(long.Parse(Window()));
             var display = XOpenDisplay(IntPtr.Zero);
             // An XClientMessageEvent as 64-bit words: type, serial, send_event, display, window,
             // message_type, format, data.l[0] (the protocol), data.l[1] (the time).

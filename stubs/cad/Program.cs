@@ -67,8 +67,9 @@ namespace Cad {
 
     internal static class Program {
         private static int Main(string[] args) {
-            var bridgeName = "WelvivelCadBridge_" + Process.GetCurrentProcess().Id;
-            using (var window = new CadWindow(Process.GetCurrentProcess().Id)) {
+            var pid = Process.GetCurrentProcess().Id;
+            var bridgeName = "WelvivelCadBridge_" + pid;
+            using (var window = new CadWindow(pid)) {
                 var browserExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Welvivel.Browser.exe");
                 var browserArgs = $"\"{browserExe}\" --handle={window.Handle} --parentPid={window.Handle} --bridgeName={bridgeName} "
                     + string.Join(" ", args.Select(a => $"\"{a}\""));

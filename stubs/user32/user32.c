@@ -1,9 +1,9 @@
 /* Stand-in for the two user32.dll calls that BrowserForm makes; Mono has no user32.
  *
  * SendMessage(hwnd, WM_COPYDATA, wParam, &cds) sends dwData, wParam and the bytes as one datagram
- * on the Unix socket named after hwnd (see socket_address). The first SendMessage from a window
- * (wParam) starts a thread that receives the datagrams addressed to that window and posts each to
- * it as WM_COPYDATA, through the X ClientMessage that Mono's X11 driver turns into a posted
+ * on the Unix socket named after hwnd (see socket_address). The first SendMessage with a wParam
+ * starts a thread that receives the datagrams addressed to that window (the sender's own) and
+ * posts each to it as WM_COPYDATA, through the X ClientMessage that Mono's X11 driver turns into a posted
  * message. X carries 32 bits a field, so the COPYDATASTRUCT and its bytes lie in an area below
  * 2 GiB, a slot each, reused in turn. */
 #define _GNU_SOURCE
@@ -25,7 +25,7 @@
 #define WM_COPYDATA 74
 #define MAX_BYTES 65536
 #define SLOTS 16
-#define MAX_WINDOWS 64
+#define SLOT_SIZE (sizeof(COPYDATASTRUCT) + MAX_BYTES)
 
 typedef struct {
     intptr_t dwData;
@@ -39,15 +39,11 @@ typedef struct {
     int64_t wParam;
 } Header;
 
-typedef struct {
-    intptr_t hwnd;
-    int fd;
-    char *area;
-} Receiver;
-
-static Receiver receivers[MAX_WINDOWS];
-static int receiver_count;
-static pthread_mutex_t receivers_lock = PTHREAD_MUTEX_INITIALIZER;
+/* The window whose datagrams this process receives: the first SendMessage's wParam. */
+static intptr_t receiving_hwnd;
+static int receiving_fd;
+static char *receiving_area;
+static pthread_mutex_t receiving_lock = PTHREAD_MUTEX_INITIALIZER;
 
 static void socket_address(struct sockaddr_un *address, intptr_t hwnd)
 {
@@ -77,20 +73,19 @@ static char *low_area(size_t size)
     return NULL;
 }
 
-static void *deliver(void *arg)
+static void *deliver(void *unused)
 {
-    Receiver *receiver = arg;
     Display *display = XOpenDisplay(NULL);
     if (!display)
         return NULL;
     Atom post = XInternAtom(display, "_SWF_PostMessageAtom", False);
     for (unsigned n = 0;; n++) {
-        char *slot = receiver->area + (n % SLOTS) * (sizeof(COPYDATASTRUCT) + sizeof(Header) + MAX_BYTES);
+        char *slot = receiving_area + (n % SLOTS) * SLOT_SIZE;
         COPYDATASTRUCT *cds = (COPYDATASTRUCT *)slot;
         Header header;
         struct iovec parts[2] = {{&header, sizeof header}, {slot + sizeof *cds, MAX_BYTES}};
         struct msghdr message = {.msg_iov = parts, .msg_iovlen = 2};
-        ssize_t length = recvmsg(receiver->fd, &message, 0);
+        ssize_t length = recvmsg(receiving_fd, &message, 0);
         if (length < (ssize_t)sizeof header)
             continue;
         cds->dwData = header.dwData;
@@ -100,42 +95,37 @@ static void *deliver(void *arg)
         XEvent event;
         memset(&event, 0, sizeof event);
         event.xclient.type = ClientMessage;
-        event.xclient.window = receiver->hwnd;
+        event.xclient.window = receiving_hwnd;
         event.xclient.message_type = post;
         event.xclient.format = 32;
-        event.xclient.data.l[0] = receiver->hwnd;
+        event.xclient.data.l[0] = receiving_hwnd;
         event.xclient.data.l[1] = WM_COPYDATA;
         event.xclient.data.l[2] = header.wParam;
         event.xclient.data.l[3] = (long)cds;
-        XSendEvent(display, receiver->hwnd, False, 0, &event);
+        XSendEvent(display, receiving_hwnd, False, 0, &event);
         XFlush(display);
     }
     return NULL;
 }
 
-/* Binds the window's socket and starts its delivery thread, once a window. */
+/* Binds the window's socket and starts the delivery thread, once. */
 static void receive_for(intptr_t hwnd)
 {
-    pthread_mutex_lock(&receivers_lock);
-    int known = 0;
-    for (int i = 0; i < receiver_count; i++)
-        known |= receivers[i].hwnd == hwnd;
-    if (!known && receiver_count < MAX_WINDOWS) {
-        Receiver *receiver = &receivers[receiver_count];
+    pthread_mutex_lock(&receiving_lock);
+    if (!receiving_hwnd) {
         struct sockaddr_un address;
         socket_address(&address, hwnd);
         unlink(address.sun_path);
-        receiver->hwnd = hwnd;
-        receiver->fd = socket(AF_UNIX, SOCK_DGRAM, 0);
-        receiver->area = low_area(SLOTS * (sizeof(COPYDATASTRUCT) + sizeof(Header) + MAX_BYTES));
+        receiving_fd = socket(AF_UNIX, SOCK_DGRAM, 0);
+        receiving_area = low_area(SLOTS * SLOT_SIZE);
         pthread_t thread;
-        if (receiver->area && bind(receiver->fd, (struct sockaddr *)&address, sizeof address) == 0
-            && pthread_create(&thread, NULL, deliver, receiver) == 0) {
+        if (receiving_area && bind(receiving_fd, (struct sockaddr *)&address, sizeof address) == 0
+            && pthread_create(&thread, NULL, deliver, NULL) == 0) {
             pthread_detach(thread);
-            receiver_count++;
+            receiving_hwnd = hwnd;
         }
     }
-    pthread_mutex_unlock(&receivers_lock);
+    pthread_mutex_unlock(&receiving_lock);
 }
 
 intptr_t SendMessage(intptr_t hwnd, int msg, intptr_t wParam, const COPYDATASTRUCT *cds)
