@@ -95,9 +95,13 @@ namespace Welvivel.Browser.Tests {
         }
 
         [Fact]
-        public void After_the_cad_closes_its_end_a_new_client_connects() {
+        public void After_the_cad_closes_its_end_or_sends_a_bad_line_a_new_client_connects() {
             using (var pipe = ConnectPipe()) {
                 pipe.WriteLine(Request("JavaScript", "SetUnits", "1"));
+            }
+            using (var pipe = ConnectPipe()) {
+                pipe.WriteLine("not a request");
+                Assert.True(program.WaitFor("Exception ERROR"));
             }
             using (var pipe = ConnectPipe()) {
                 pipe.WriteLine(Request("JavaScript", "ElementChanged", "2"));

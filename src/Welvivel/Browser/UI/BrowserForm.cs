@@ -346,11 +346,13 @@ namespace Welvivel.Browser.UI
                             catch (IOException exIO)
                             {
                                 Console.WriteLine($"IOException  ERROR: {exIO.Message}");
+                                pipeServer.Disconnect();
                                 break;
                             }
                             catch (Exception ex)
                             {
                                 Console.WriteLine($"Exception ERROR: {ex.Message}");
+                                pipeServer.Disconnect();
                                 break;
                             }
                         }
