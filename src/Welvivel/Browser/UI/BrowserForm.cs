@@ -111,11 +111,11 @@ namespace Welvivel.Browser.UI
         #region Private methods
 
 
-        private void ClearBrowserCache()
+        private async void ClearBrowserCache()
         {
             using (var devToolsClient = browser.GetDevToolsClient())
             {
-                _ = devToolsClient.Network.ClearBrowserCacheAsync();
+                await devToolsClient.Network.ClearBrowserCacheAsync();
             }
         }
 
