@@ -339,23 +339,22 @@ namespace Welvivel.Browser.UI
                                 else
                                 {
                                     // The CAD closed its end: wait for the next client.
-                                    pipeServer.Disconnect();
                                     break;
                                 }
                             }
                             catch (IOException exIO)
                             {
                                 Console.WriteLine($"IOException  ERROR: {exIO.Message}");
-                                pipeServer.Disconnect();
                                 break;
                             }
                             catch (Exception ex)
                             {
                                 Console.WriteLine($"Exception ERROR: {ex.Message}");
-                                pipeServer.Disconnect();
                                 break;
                             }
                         }
+
+                        pipeServer.Disconnect();
                     }
                 }
             }
