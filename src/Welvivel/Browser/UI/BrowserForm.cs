@@ -483,18 +483,18 @@ namespace Welvivel.Browser.UI
 
         private void SendMessage(string message)
         {
-            IntPtr WM_COMMAND = new IntPtr(NativeMethod.RegisterWindowMessage(appBridgeName));
+            IntPtr bridgeMessage = new IntPtr(NativeMethod.RegisterWindowMessage(appBridgeName));
 
-            byte[] sarr = System.Text.Encoding.UTF8.GetBytes(message);
+            byte[] messageBytes = System.Text.Encoding.UTF8.GetBytes(message);
 
             COPYDATASTRUCT cds;
-            cds.dwData = WM_COMMAND;
-            IntPtr ptrCopyData = Marshal.AllocHGlobal(sarr.Length);
+            cds.dwData = bridgeMessage;
+            IntPtr ptrCopyData = Marshal.AllocHGlobal(messageBytes.Length);
             try
             {
-                Marshal.Copy(sarr, 0, ptrCopyData, sarr.Length);
+                Marshal.Copy(messageBytes, 0, ptrCopyData, messageBytes.Length);
                 cds.lpData = ptrCopyData;
-                cds.cbData = sarr.Length;
+                cds.cbData = messageBytes.Length;
                 NativeMethod.SendMessage(CAD_hwnd, WM_COPYDATA, this.Handle, ref cds);
             }
             finally
@@ -507,18 +507,14 @@ namespace Welvivel.Browser.UI
         {
             if (m.Msg == WM_COPYDATA)
             {
-                COPYDATASTRUCT mystr = new COPYDATASTRUCT();
-                var type = mystr.GetType();
-
-
-                mystr = (COPYDATASTRUCT)m.GetLParam(type);
-                IntPtr WM_COMMAND = new IntPtr(NativeMethod.RegisterWindowMessage(appBridgeName));
-                if (mystr.dwData == WM_COMMAND)
+                var copyData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
+                IntPtr bridgeMessage = new IntPtr(NativeMethod.RegisterWindowMessage(appBridgeName));
+                if (copyData.dwData == bridgeMessage)
                 {
-                    byte[] s = new byte[mystr.cbData];
-                    Marshal.Copy(mystr.lpData, s, 0, mystr.cbData);
+                    byte[] bytes = new byte[copyData.cbData];
+                    Marshal.Copy(copyData.lpData, bytes, 0, copyData.cbData);
 
-                    var response = JsonConvert.DeserializeObject<Classes.BrowserResponse>(System.Text.Encoding.UTF8.GetString(s, 0, s.Length));
+                    var response = JsonConvert.DeserializeObject<Classes.BrowserResponse>(System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
                     CADToBrowserActions.Enqueue(response);
                     Activate();
                 }
