@@ -64,7 +64,7 @@ namespace Welvivel.Browser.UI
             InitializeComponent();
 
             cts = new CancellationTokenSource();
-            browser = new ChromiumWebBrowser(url) { };
+            browser = new ChromiumWebBrowser(url);
             browserHolder.Controls.Add(browser);
             DisableCache = disableCache;
 
@@ -175,16 +175,16 @@ namespace Welvivel.Browser.UI
         {
             try
             {
-                var p = Process.GetProcessById(parentPid);
-                if (p != null && !p.HasExited)
+                var process = Process.GetProcessById(parentPid);
+                if (process != null && !process.HasExited)
                 {
-                    p.Dispose();
+                    process.Dispose();
                     return true;
                 }
             }
-            catch (Exception ee)
+            catch (Exception ex)
             {
-                Console.WriteLine(ee.Message);
+                Console.WriteLine(ex.Message);
             }
 
             return false;
@@ -599,10 +599,8 @@ namespace Welvivel.Browser.UI
 
             public bool CanDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, string url, string requestMethod)
             {
-                bool result = true;
-
-                return result;
                 //return false to cancel the download.
+                return true;
             }
 
             #endregion
